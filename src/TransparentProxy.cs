@@ -1,0 +1,93 @@
+using System.Text;
+using TrotiNet;
+using System.IO;
+using System.Text.RegularExpressions;
+
+namespace ManagedProxy
+{
+	class TransparentProxy : ProxyLogic
+	{
+		/// <summary>
+		/// Captures only word characters and hyphens after "charset=", so a quoted value yields an
+		/// empty name and GetEncoding then fails.
+		/// </summary>
+		static Regex charset_regex = new Regex("charset=([\\w-]*)",RegexOptions.Compiled);
+
+		public static OnReceiveRequestDataDelegate OnReceiveRequestDelegate = null;
+		public static OnReceiveResponseDataDelegate OnReceiveResponseDelegate = null;
+
+
+		public TransparentProxy(HttpSocket clientSocket)
+			: base(clientSocket)
+		{
+			
+		}
+
+		public static TransparentProxy CreateProxy(HttpSocket clientSocket)
+		{
+			return new TransparentProxy(clientSocket);
+		}
+
+		static byte[] ReadEverything(Stream input)
+		{
+			// Copies the stream in 16 KB chunks until Read returns zero.
+			byte[] buffer = new byte[16 * 1024];
+			using (MemoryStream ms = new MemoryStream())
+			{
+				int read;
+				while ((read = input.Read(buffer, 0, buffer.Length)) > 0)
+				{
+					ms.Write(buffer, 0, read);
+				}
+				return ms.ToArray();
+			}
+		}
+
+		private Encoding GetFileEncoding(byte[] content) {
+			string ContentType = null;
+			if (ResponseHeaders.Headers.ContainsKey("content-type")) {
+				string value = ResponseHeaders.Headers["content-type"];
+				var match = charset_regex.Match(value);
+				if (match.Success) {
+					ContentType = match.Groups[1].Value;
+				}
+			}
+
+			if (ContentType == null) {
+				return null;
+			}
+
+			// An unknown charset name makes GetEncoding throw; that case returns null like a
+			// missing charset.
+			try {
+				return Encoding.GetEncoding(ContentType);
+			}
+			catch {
+			}
+			return null;
+		}
+
+
+		protected override void OnReceiveRequest()
+		{
+			// The builder holds the original URI so the callback can read and overwrite it in
+			// place.
+			StringBuilder url = new StringBuilder();
+			url.Append(RequestLine.URI);
+			bool close = false;
+
+			if (OnReceiveRequestDelegate != null)
+			{
+				OnReceiveRequestDelegate(url, ref close);
+
+				// The callback sets close to true to ask for a rewrite; the request goes to
+				// whatever URL it left in the builder.
+				if (close)
+				{
+					ChangeRequestURI(url.ToString());
+				}
+			}
+		}
+
+	}
+}
