@@ -8,10 +8,9 @@ namespace ManagedProxy
 	class TransparentProxy : ProxyLogic
 	{
 		/// <summary>
-		/// Captures only word characters and hyphens after "charset=", so a quoted value yields an
-		/// empty name and GetEncoding then fails.
+		/// Captures the name after "charset=", quoted or not.
 		/// </summary>
-		static Regex charset_regex = new Regex("charset=([\\w-]*)",RegexOptions.Compiled);
+		static Regex charset_regex = new Regex("charset=\"?([\\w-]*)",RegexOptions.Compiled);
 
 		public static OnReceiveRequestDataDelegate OnReceiveRequestDelegate = null;
 		public static OnReceiveResponseDataDelegate OnReceiveResponseDelegate = null;
@@ -87,6 +86,28 @@ namespace ManagedProxy
 					ChangeRequestURI(url.ToString());
 				}
 			}
+		}
+
+		protected override void OnReceiveResponse()
+		{
+			byte[] content = ReadEverything(ResponseStream);
+			Encoding encoding = GetFileEncoding(content);
+
+			// Only HTML of a known charset reaches the callback as text.
+			if (OnReceiveResponseDelegate != null && encoding != null && ResponseHeaders.Headers["content-type"].Contains("text/html"))
+			{
+				StringBuilder html_code = new StringBuilder(encoding.GetString(content));
+				bool close = false;
+				Uri uri = new Uri(RequestLine.URI);
+				OnReceiveResponseDelegate(new StringBuilder(uri.Authority), new StringBuilder(uri.PathAndQuery), html_code, ref close);
+
+				// As for requests, close = true asks for the HTML left in the builder.
+				if (close)
+				{
+					content = encoding.GetBytes(html_code.ToString());
+				}
+			}
+			SendResponse(new MemoryStream(content));
 		}
 
 	}

@@ -57,6 +57,20 @@ public class ProxyTests
 	}
 
 	[Fact]
+	public void ResponseCallbackRewritesOnlyPagesOfAKnownCharset()
+	{
+		// A failed assert here fails Get.
+		WzManagedProxy.OnResponseAdd((host, uri, html_code, ref close) =>
+		{
+			Assert.Equal($"127.0.0.1:{Origin} /page?charset=%22utf-8%22", $"{host} {uri}");
+			html_code.Append('!');
+			close = true;
+		});
+		Assert.Equal("/page", Get("/page?charset=unknown"));
+		Assert.Equal("/page!", Get("/page?charset=%22utf-8%22"));
+	}
+
+	[Fact]
 	public void StartThrowsWhenThePortIsInUse()
 	{
 		Assert.ThrowsAny<SocketException>(() => WzManagedProxy.Start(Origin));
