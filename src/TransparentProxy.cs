@@ -43,23 +43,23 @@ namespace ManagedProxy
 		}
 
 		private Encoding GetFileEncoding(byte[] content) {
-			string ContentType = null;
+			string charset = null;
 			if (ResponseHeaders.Headers.ContainsKey("content-type")) {
 				string value = ResponseHeaders.Headers["content-type"];
 				var match = charset_regex.Match(value);
 				if (match.Success) {
-					ContentType = match.Groups[1].Value;
+					charset = match.Groups[1].Value;
 				}
 			}
 
-			if (ContentType == null) {
+			if (charset == null) {
 				return null;
 			}
 
 			// An unknown charset name makes GetEncoding throw; that case returns null like a
 			// missing charset.
 			try {
-				return Encoding.GetEncoding(ContentType);
+				return Encoding.GetEncoding(charset);
 			}
 			catch {
 			}
